@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using WelnoVio.Printing;
 
 namespace WelnoVio;
 
@@ -66,7 +65,7 @@ public static class Program
             try
             {
                 bool hadReg = License.IsActivated(out _);
-                using var f = new RegForm(trialOver: false, trialDays: 0);
+                using var f = new RegForm(expired: false, trialLeft: 0);
                 if (hadReg) f.Text += "  ·  Registrado (已注册)";
                 f.ShowDialog(ui);
             }
@@ -95,7 +94,7 @@ public static class Program
         }
 
         int left = License.TrialDaysLeft();
-        using var f = new RegForm(trialOver: left <= 0, trialDays: left);
+        using var f = new RegForm(expired: left <= 0, trialLeft: left);
         var dr = f.ShowDialog();
 
         // Activation is checked again after the dialog because the form itself can register.
