@@ -134,7 +134,7 @@ public sealed class MainForm : Form
             var btn = new Button { Text = "Abrir en el navegador", Left = 18, Top = 196, Width = 200, Height = 46 };
             btn.Click += (_, _) => TryOpenExternalBrowser(_url);
             var cfg = new Button { Text = "Ajustes (设置)", Left = 226, Top = 196, Width = 140, Height = 46 };
-            cfg.Click += (_, _) => TryOpenExternalBrowser(_url + "opencfg=1");
+            cfg.Click += (_, _) => TryOpenExternalBrowser(_url + "?opencfg=1");
             var btn2 = new Button { Text = "Salir", Left = 374, Top = 196, Width = 110, Height = 46 };
             btn2.Click += (_, _) => Close();
             Controls.Add(btn);
