@@ -39,4 +39,42 @@ public class SearchTests
             Db.Exec("DELETE FROM articuloclase WHERE ClaseID = 9901");
         }
     }
+
+    [Fact]
+    public void Buscar_on_an_old_database_without_the_newer_columns()
+    {
+        Db.Exec("CREATE DATABASE dornetra_old; " +
+                "CREATE TABLE dornetra_old.articuloclase (ClaseID INT, NombreES VARCHAR(100), NombreCN VARCHAR(100)); " +
+                "CREATE TABLE dornetra_old.articulo (ArticuloID VARCHAR(32), CodigoBarra VARCHAR(64), NombreES VARCHAR(200), NombreCN VARCHAR(200), " +
+                "Descripcion VARCHAR(255), PrecioDetalle DECIMAL(12,2), PrecioMayor DECIMAL(12,2), PrecioOferta DECIMAL(12,2), Oferta TINYINT, DibujoID INT, ClaseID INT); " +
+                "INSERT INTO dornetra_old.articulo VALUES ('OLD1', '7790009', 'Arroz Antiguo', '', '', 3, 2, 0, 0, 0, NULL)");
+        try
+        {
+            Database.ConnStr = Server.DefaultConn.Replace("Database=dornetra;", "Database=dornetra_old;");
+            var byCode = Server.Get("/api/buscar?q=OLD1").GetProperty("items");
+            Assert.Equal("OLD1", byCode[0].GetProperty("id").GetString());
+            Assert.Equal(0m, byCode[0].GetProperty("mayoreoQty").GetDecimal());
+            Assert.Equal("OLD1", Server.Get("/api/buscar?q=arroz").GetProperty("items")[0].GetProperty("id").GetString());
+        }
+        finally
+        {
+            Database.ConnStr = Server.DefaultConn;
+            Db.Exec("DROP DATABASE dornetra_old");
+        }
+    }
+
+    [Fact]
+    public void Buscar_with_the_database_down_gives_the_reason_and_no_items()
+    {
+        try
+        {
+            Database.ConnStr = Server.ClosedConn();
+            var r = Server.Get("/api/buscar?q=arroz");
+            Assert.True(r.GetProperty("error").GetBoolean());
+            Assert.NotEmpty(r.GetProperty("msg").GetString()!);
+            Assert.Equal(Database.Target(), r.GetProperty("target").GetString());
+            Assert.Empty(r.GetProperty("items").EnumerateArray());
+        }
+        finally { Database.ConnStr = Server.DefaultConn; }
+    }
 }

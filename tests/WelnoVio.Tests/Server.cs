@@ -15,8 +15,11 @@ namespace WelnoVio.Tests;
 /// <summary>The program's own server (Program.BuildServer), started once, reached over HTTP.</summary>
 static class Server
 {
-    public static readonly string DefaultConn = Database.ConnStr;
+    public static readonly string DefaultConn;
     static HttpClient? _http;
+
+    // A static constructor, so the default is taken at the first use of Server, before any test changes it.
+    static Server() { DefaultConn = Database.ConnStr; }
 
     public static HttpClient Http => _http ??= Start();
 
