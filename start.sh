@@ -14,6 +14,7 @@ export WINEDEBUG=-all
 # Sin estas fuentes en el prefijo de Wine, new Font("Segoe UI") falla (无此字体则窗体报错)
 wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Segoe UI" /t REG_SZ /d "Liberation Sans" /f >/dev/null
 wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Consolas" /t REG_SZ /d "Liberation Mono" /f >/dev/null
+wineserver -w   # el programa arranca con su propio wineserver, ya con la pantalla (Xvfb) correcta
 [ -f publish/welnovio.ini ] || printf 'activ_url=http://127.0.0.1:8096/ract.asp\n' > publish/welnovio.ini
 dotnet run --project stubs/ActivStub -- --urls http://127.0.0.1:8096 >/dev/null &
 stub=$!; trap 'kill $stub 2>/dev/null' EXIT
