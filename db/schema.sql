@@ -3,7 +3,7 @@ CREATE TABLE IF NOT EXISTS articuloclase (
   ClaseID   INT PRIMARY KEY,
   NombreES  VARCHAR(100),
   NombreCN  VARCHAR(100)
-) DEFAULT CHARSET=utf8mb4;
+);
 
 CREATE TABLE IF NOT EXISTS articulo (
   ArticuloID        VARCHAR(32) PRIMARY KEY,
@@ -19,22 +19,20 @@ CREATE TABLE IF NOT EXISTS articulo (
   ClaseID           INT,
   MultiCodigo       VARCHAR(255),
   MayoreoQty        DECIMAL(12,2) DEFAULT 0,
-  CantidadPorUnidad DECIMAL(12,2) DEFAULT 0,
-  KEY (CodigoBarra)
-) DEFAULT CHARSET=utf8mb4;
+  CantidadPorUnidad DECIMAL(12,2) DEFAULT 0
+);
 
 CREATE TABLE IF NOT EXISTS hipospda (
   tiendaname VARCHAR(100),
   billete    VARCHAR(10),
   ventamode  VARCHAR(10)
-) DEFAULT CHARSET=utf8mb4;
+);
 
 CREATE TABLE IF NOT EXISTS articulodibujo (
   ArticuloID VARCHAR(32),
   DibujoID   INT,
-  OrdenNo    INT DEFAULT 0,
-  KEY (ArticuloID)
-) DEFAULT CHARSET=utf8mb4;
+  OrdenNo    INT DEFAULT 0
+);
 
 CREATE TABLE IF NOT EXISTS dibujo (
   DibujoID INT PRIMARY KEY,
