@@ -15,7 +15,7 @@ export WINEDEBUG=-all
 wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Segoe UI" /t REG_SZ /d "Liberation Sans" /f >/dev/null
 wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Consolas" /t REG_SZ /d "Liberation Mono" /f >/dev/null
 wineserver -w   # el programa arranca con su propio wineserver, ya con la pantalla (Xvfb) correcta
-[ -f publish/welnovio.ini ] || printf 'activ_url=http://127.0.0.1:8096/ract.asp\n' > publish/welnovio.ini
+[ -f publish/welnovio.ini ] || printf 'activ_url=http://127.0.0.1:8096/ract.asp\nupdate_url=http://127.0.0.1:8097\n' > publish/welnovio.ini
 dotnet run --project stubs/ActivStub -- --urls http://127.0.0.1:8096 >/dev/null &
 stub=$!; trap 'kill $stub 2>/dev/null' EXIT
 if [ -n "$DISPLAY" ]; then wine publish/WelnoVio.exe; else xvfb-run -a wine publish/WelnoVio.exe; fi

@@ -376,6 +376,7 @@ public static class Program
             else if (k == "tienda" && v.Length > 0) TiendaOverride = v;
             else if (k == "logo" && v.Length > 0) LogoFile = v;
             else if (k == "activ_url" && v.Length > 0) License.ActivUrl = v;
+            else if (k == "update_url" && v.Length > 0) Updater.Hosts[0] = v;
             else if (k == "gate") License.GateEnabled = v != "0";
         }
     }
