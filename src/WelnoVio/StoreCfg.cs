@@ -50,8 +50,8 @@ public static class StoreCfg
         if (_path == null) return;
         try
         {
-            var obj = new Dictionary<string, string?>();
-            if (File.Exists(_path)) { try { obj = JsonSerializer.Deserialize<Dictionary<string, string?>>(File.ReadAllText(_path)) ?? obj; } catch { } }
+            var obj = new Dictionary<string, object?>();
+            if (File.Exists(_path)) { try { obj = JsonSerializer.Deserialize<Dictionary<string, object?>>(File.ReadAllText(_path)) ?? obj; } catch { return; } }
             if (Has(vals, "tienda")) Set("tienda", Tienda);
             if (Has(vals, "subtitle")) Set("subtitle", Subtitle);
             if (Has(vals, "slogan")) Set("slogan", Slogan);

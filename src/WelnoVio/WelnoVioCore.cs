@@ -273,6 +273,10 @@ namespace WelnoVio
                 }
             }
 
+            if (my != null && (int)my.ErrorCode == -1)  // 命令超时
+                return ("La base de datos tardó demasiado (数据库响应超时, 服务器太忙或网络太慢)",
+                        "Intente de nuevo; revise la red y el servidor (再试一次, 检查网络和服务器)");
+
             // 通讯层报的错 (没连上)
             if (sock != null)
             {
@@ -295,10 +299,6 @@ namespace WelnoVio
                 msg.IndexOf("Unable to connect", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 return ("El servidor no responde: apagado, otra red, o el firewall bloquea el puerto (服务器没响应: 没开机 / 不在同一网络 / 防火墙拦了端口)",
                         "Verifique cable/WiFi, que el servidor esté encendido y la IP:puerto en Ajustes ⚙ (检查网线/WiFi, 服务器是否开机, 设置里的 IP:端口)");
-
-            if (my != null && (int)my.ErrorCode == -1)  // 命令超时
-                return ("La base de datos tardó demasiado (数据库响应超时, 服务器太忙或网络太慢)",
-                        "Intente de nuevo; revise la red y el servidor (再试一次, 检查网络和服务器)");
 
             // Anything unmatched falls back to the raw exception message.
             return ("Error de base de datos: " + msg + " (数据库错误)", "Revise Ajustes ⚙ > Servidor de datos (检查设置里的数据库连接)");

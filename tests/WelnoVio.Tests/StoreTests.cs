@@ -49,7 +49,7 @@ public class StoreTests
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var file = Path.Combine(dir, "settings.json");
-        File.WriteAllText(file, "{\"slogan\":\"Viejo\"}");
+        File.WriteAllText(file, "{\"slogan\":\"Viejo\",\"subtitle\":\"Sub\",\"dbPort\":3306}");
         StoreCfg.Load(dir);
         try
         {
@@ -65,6 +65,8 @@ public class StoreTests
             Assert.Equal("Nueva", saved.GetProperty("tienda").GetString());
             Assert.False(saved.TryGetProperty("fontScale", out _));
             Assert.False(saved.TryGetProperty("slogan", out _));
+            Assert.Equal("Sub", saved.GetProperty("subtitle").GetString());
+            Assert.Equal(3306, saved.GetProperty("dbPort").GetInt32());
             Assert.StartsWith("Server=localhost;Port=3306;Database=dornetra;Uid=price_user;Pwd=CHANGE_ME;", Database.ConnStr);
             Assert.Equal(Articulos(), Server.Get("/health").GetProperty("articulos").GetInt64());
         }
