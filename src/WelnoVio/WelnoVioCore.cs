@@ -273,7 +273,7 @@ namespace WelnoVio
                 }
             }
 
-            if (my != null && (int)my.ErrorCode == -1)  // 命令超时
+            if (my != null && my.ErrorCode == MySqlConnector.MySqlErrorCode.CommandTimeoutExpired)  // 命令超时
                 return ("La base de datos tardó demasiado (数据库响应超时, 服务器太忙或网络太慢)",
                         "Intente de nuevo; revise la red y el servidor (再试一次, 检查网络和服务器)");
 
@@ -293,7 +293,7 @@ namespace WelnoVio
                         "Inicie MySQL en el servidor y revise el puerto, normalmente 3306 (启动服务器的 MySQL, 检查端口)");
 
             // 超时 (服务器开着但不响应 / 网络闷头不通)
-            if ((my != null && (int)my.ErrorCode == 1042) ||
+            if ((my != null && my.ErrorCode == MySqlConnector.MySqlErrorCode.UnableToConnectToHost) ||
                 sock != null ||
                 msg.IndexOf("timeout", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                 msg.IndexOf("Unable to connect", System.StringComparison.OrdinalIgnoreCase) >= 0)
