@@ -93,9 +93,7 @@ namespace WelnoVio
         private static string FieldsFor(MySqlConnector.MySqlConnection c)
         {
             return
-                "a.ArticuloID, a.CodigoBarra, a.NombreES, a.NombreCN, a.Descripcion, " +
-                "a.PrecioDetalle, a.PrecioMayor, a.PrecioOferta, a.Oferta, a.DibujoID, " +
-                "c.NombreES AS claseES, c.NombreCN AS claseCN, " +
+                Fields + ", " +
                 (HasCol(c, "articulo", "MayoreoQty") ? "a.MayoreoQty" : "0") + ", " +
                 (HasCol(c, "articulo", "CantidadPorUnidad") ? "a.CantidadPorUnidad" : "0");
         }
@@ -159,7 +157,7 @@ namespace WelnoVio
             // FIND_IN_SET match only a whole code, not part of one.
             if (hasMulti) w1 += " OR FIND_IN_SET(@q, REPLACE(a.MultiCodigo,' ',','))";
             w1 += ")";
-            add(Query(c, "SELECT " + fields + " FROM articulo a LEFT JOIN articuloclase c ON c.ClaseID = a.ClaseID WHERE " + w1 + " LIMIT @lim", q, limit, null));
+            add(Query(c, "SELECT " + fields + BaseFrom + "WHERE " + w1 + " LIMIT @lim", q, limit, null));
             // 2) 包含
             if (q.Length >= 4 && rows.Count < limit)
             {
@@ -170,12 +168,12 @@ namespace WelnoVio
                 w2 += ")";
                 // Each later step asks only for what is left: with limit 30 and 2 exact hits, this
                 // step asks for 28.
-                add(Query(c, "SELECT " + fields + " FROM articulo a LEFT JOIN articuloclase c ON c.ClaseID = a.ClaseID WHERE " + w2 + " LIMIT @lim", q, limit - rows.Count, "%" + q + "%"));
+                add(Query(c, "SELECT " + fields + BaseFrom + "WHERE " + w2 + " LIMIT @lim", q, limit - rows.Count, "%" + q + "%"));
             }
             // 3) 名称
             if (rows.Count < limit)
             {
-                add(Query(c, "SELECT " + fields + " FROM articulo a LEFT JOIN articuloclase c ON c.ClaseID = a.ClaseID WHERE (a.NombreES LIKE @like OR a.NombreCN LIKE @like OR a.Descripcion LIKE @like) LIMIT @lim",
+                add(Query(c, "SELECT " + fields + BaseFrom + "WHERE (a.NombreES LIKE @like OR a.NombreCN LIKE @like OR a.Descripcion LIKE @like) LIMIT @lim",
                     q, limit - rows.Count, "%" + q + "%"));
             }
             // 精确号码/条码排前面
