@@ -83,7 +83,7 @@ public static class StoreCfg
         string user = string.IsNullOrWhiteSpace(DbUser) ? "posuser" : DbUser!.Trim();
         string pass = DbPass ?? "<db-password>";
         return $"Server={DbHost!.Trim()};Port={port};Database={db};Uid={user};Pwd={pass};"
-             + "AllowPublicKeyRetrieval=true;CharacterSet=utf8mb4;ConvertZeroDateTime=True;Connection Timeout=5;Default Command Timeout=15;";
+             + "AllowPublicKeyRetrieval=true;CharacterSet=utf8mb4;ConvertZeroDateTime=True;" + Database.Timeouts;
     }
 
     public static byte[]? LogoBytes()

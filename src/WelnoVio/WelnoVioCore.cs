@@ -32,12 +32,12 @@ namespace WelnoVio
             "Server=127.0.0.1;Port=3306;Database=dornetra;Uid=price_user;Pwd=CHANGE_ME;" +
             "AllowPublicKeyRetrieval=true;CharacterSet=utf8mb4;ConvertZeroDateTime=True;" +
             // 连不上/超时 别卡 30 秒: 连接 5 秒超时, 查询 15 秒超时
-            Extra;
+            Timeouts;
         /// <summary>
-        /// Being const, Extra is inlined, so the ConnStr initialiser above can use it even though
+        /// Being const, Timeouts is inlined, so the ConnStr initialiser above can use it even though
         /// it is declared later.
         /// </summary>
-        public const string Extra = "Connection Timeout=5;Default Command Timeout=15;";
+        public const string Timeouts = "Connection Timeout=5;Default Command Timeout=15;";
 
         // 商品字段 (含图片ID / 类别名)
         private const string Fields =
