@@ -22,7 +22,7 @@ public static class Program
         LoadIni(AppContext.BaseDirectory, args);
         // This runs after LoadIni, so a stored connection string replaces the ini "conn".
         StoreCfg.Load(RealDir());   // [v3.0] 右侧配置（优先于 ini）
-        { var _c = StoreCfg.ConnStr(); if (_c != null) Database.ConnStr = _c; }
+        var cs = StoreCfg.ConnStr(); if (cs != null) Database.ConnStr = cs;
         ApplicationConfiguration.Initialize();
 
         // Licensing runs before the server starts, so a refused licence exits without ever opening
@@ -107,7 +107,7 @@ public static class Program
     private static WebApplication BuildServer(string[] args)
     {
         var root = AppContext.BaseDirectory;
-        string emb(string name) => Path.Combine(root, "wwwroot", name);
+        string diskPath(string name) => Path.Combine(root, "wwwroot", name);
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -135,7 +135,7 @@ public static class Program
             foreach (var c in new[] { LogoFile, "logo.png", "store.png" })
             {
                 if (string.IsNullOrWhiteSpace(c)) continue;
-                var p = emb(c!); if (File.Exists(p)) return Results.File(File.ReadAllBytes(p), "image/png");
+                var p = diskPath(c!); if (File.Exists(p)) return Results.File(File.ReadAllBytes(p), "image/png");
             }
             return WebOrEmb("store.png", "jd_store.png", "image/png");
         });
