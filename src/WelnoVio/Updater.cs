@@ -20,7 +20,7 @@ public static class Updater
     public static readonly string[] Hosts = { "https://update-server.example", "https://www.update-server.example" };
 
     public static Version Current =>
-        (Assembly.GetExecutingAssembly().GetName().Version) ?? new Version(0, 0);
+        Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0);
 
     private static HttpClient Http(int sec)
     {
